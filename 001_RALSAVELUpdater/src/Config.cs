@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 
 namespace RALSAVEL.Updater
@@ -47,6 +48,20 @@ namespace RALSAVEL.Updater
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                                 "RALSAVEL");
+        }
+
+        /// <summary>The host's database, from the exe's config file (RALSAVEL.Updater.exe.config).</summary>
+        public static string ConnectionString()
+        {
+            return ConfigurationManager.AppSettings["ConnectionString"];
+        }
+
+        /// <summary>The host's Customizing folder, from the exe's config file. A relative path is
+        /// taken from the exe's own folder, not the working folder (a service starts elsewhere).</summary>
+        public static string CustomizingFolder()
+        {
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Config).Assembly.Location),
+                                                 ConfigurationManager.AppSettings["CustomizingFolder"]));
         }
     }
 

@@ -73,4 +73,39 @@ namespace RALSAVEL.Licensing
         /// </summary>
         public bool UpdatesExpired;
     }
+
+    /// <summary>How a plugin may run under its license.</summary>
+    internal enum LicenseStatus
+    {
+        Valid,
+        Warning,
+        Disabled
+    }
+
+    /// <summary>
+    /// Why a license is not simply valid. The names are stored (cuspemuLicenseState.Problem) and
+    /// sent to the page, so they stay as written.
+    /// </summary>
+    internal enum LicenseProblem
+    {
+        None,
+        NoKey,
+        BadFormat,
+        BadSignature,
+        WrongCustomer,
+        PluginNotLicensed,
+        Revoked,
+        Expired,
+        Error
+    }
+
+    /// <summary>Outcome of one online check against RALSAVEL's license server.</summary>
+    internal sealed class LicenseCheckOutcome
+    {
+        /// <summary>The server answered, whatever the answer said.</summary>
+        public bool Reached;
+        /// <summary>A new key was stored.</summary>
+        public bool Updated;
+        public string Message;
+    }
 }

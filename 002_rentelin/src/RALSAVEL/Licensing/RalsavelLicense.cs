@@ -28,7 +28,15 @@ namespace RALSAVEL.Licensing
         // The RSA public key (.NET ToXmlString(false)) that verifies license keys.
         internal const string PublicKeyXml = "<RSAKeyValue><Modulus>x8NLLAf06a5xw5vePXoj3wWCyPjvmjFa6ttZZlYEgAXHQoImdcGoGq3dfJJ/57C2khQADZnAQ37LCXJtAPq5G/JN5DnjEdk4H8G5BKzavqBsQZenm6V8OSe923pvkpQW296Rjp6dSg/8kxh7hkGyhjvUg2NzE9K2HDGWayMWvy1wzZyxPUOqAtSvb4ibSIiVDqjVRR9nX8Ja6RNkf5P6xOTlwh+WAsFLU7eDdHp3BK1MdkET9nhRz5mp+pRVz3pIDbuBr/PeT17+qCNQ66uU8iM1bWO2gDhLlEzh5K6dpYBHHRMPCsCW7cdf3mXtR2qm14xNlqE2xoVUnTFOrOf+s/4Lx/IKWL+y2uERRXNQugfxseszClsQm3Mo0ylf+fLbV2s67EUHFri30lLB+JDxjztIoOSVYQkVWIG/ot0DUZGGmUsgNe5seHtISamoj68Mnnge9fjRaoSrcasiSJSIe7PUQ9SrsdwLZZzj4+6r/KZkB60pKFx0/7GdhOZhs+CF</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
-        public const string CheckUrl = "https://license.ralsavel.example/api/v1/license/refresh";
+        // The RALSAVEL_LICENSE_URL environment variable, when set, replaces the server's base address.
+        public static string CheckUrl
+        {
+            get
+            {
+                var env = Environment.GetEnvironmentVariable("RALSAVEL_LICENSE_URL");
+                return (string.IsNullOrEmpty(env) ? "https://license.ralsavel.example" : env.TrimEnd('/')) + "/api/v1/license/refresh";
+            }
+        }
 
         // The online check goes to RALSAVEL at most this often. The last attempt is kept in the
         // database, with an atomic claim so that several logins at once still ask only once.

@@ -240,7 +240,9 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center {
             var key = ReadCurrentKey();
             if (string.IsNullOrEmpty(key)) throw new Exception("No licence key is installed on this system.");
 
-            var req = (HttpWebRequest)WebRequest.Create("https://license.vendor.example/api/v1/release/" + releaseId);
+            // The same server as the Updater's: RALSAVEL_UPDATER_URL, when set, replaces its base address.
+            var server = Environment.GetEnvironmentVariable("RALSAVEL_UPDATER_URL");
+            var req = (HttpWebRequest)WebRequest.Create((string.IsNullOrEmpty(server) ? "https://license.vendor.example" : server.TrimEnd('/')) + "/api/v1/release/" + releaseId);
             req.Method = "GET"; req.UserAgent = "RALSAVEL Center"; req.Timeout = 60000; req.ReadWriteTimeout = 60000;
             req.Headers["X-RALSAVEL-Key"] = key;
             byte[] bytes; string expected;
