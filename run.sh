@@ -21,7 +21,7 @@ install() {
 }
 
 build() {
-    dotnet build Security.sln -nologo -v q -clp:ErrorsOnly
+    dotnet build Security.slnx -nologo -v q -clp:ErrorsOnly
 }
 
 # Starts one stand-in in the background unless something already listens on its port.

@@ -12,7 +12,7 @@ internal static class Host
     public const string CustomerCode = "TEST-1001";
     public const string ZipCode = "10115";
     public const string Company = "Test Rentals Ltd";
-    public const string WebAppUrl = "http://127.0.0.1:14331";
+    public static string WebAppUrl { get { return ServersStandIn.Url; } }
 
     private static readonly object Gate = new object();
     private static bool _ready;
@@ -26,9 +26,9 @@ internal static class Host
             DataService.SetConnectionString(SqlStandIn.ConnectionString);
             PrgSet.Firmendaten = new ActivationInfo { CustomerCode = CustomerCode, ZipCode = ZipCode, Name1 = Company };
             Program.SetUpDatabase(ManagerId, "Test manager", true, new string[0], WebAppUrl);
-            // A login starts the Center's daily licence check; it stays on this machine.
-            if (Environment.GetEnvironmentVariable("RALSAVEL_LICENSE_URL") == null)
-                Environment.SetEnvironmentVariable("RALSAVEL_LICENSE_URL", WebAppUrl);
+            // The licence check and the service download go to the server stand-in.
+            Environment.SetEnvironmentVariable("RALSAVEL_LICENSE_URL", WebAppUrl);
+            Environment.SetEnvironmentVariable("RALSAVEL_UPDATER_URL", WebAppUrl);
             _ready = true;
         }
     }
