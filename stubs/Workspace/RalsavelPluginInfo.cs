@@ -59,9 +59,12 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Workspace
                 : Json.Serialize(new Dictionary<string, object> { { "message", "The settings are complete." } });
         }
 
+        // The panel opens with the stored values.
         public UserControl CreateSettingsPanel()
         {
-            return new SettingsPanel();
+            var panel = new SettingsPanel();
+            panel.ShowValues(Load());
+            return panel;
         }
 
         public void ReloadSettings(UserControl panel)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using global::RALSAVEL.Licensing;
@@ -82,10 +81,7 @@ public class PageTests
         using (var page = new CenterPage())
         {
             var minutes = OtherMinutes();
-            // The page sends openSettings for modules without web settings; Workspace has both.
-            page.Script("chrome.webview.postMessage({type: 'openSettings', id: 'Workspace'})");
-            SettingsDialog dialog = null;
-            Assert.True(Ui.WaitFor(() => (dialog = Application.OpenForms.OfType<SettingsDialog>().FirstOrDefault()) != null, 10));
+            var dialog = OpenPanel(page);
             try
             {
                 Ui.Run(() =>
@@ -108,7 +104,20 @@ public class PageTests
             {
                 Ui.Run(() => dialog.Close());
             }
+            // Opened again, it shows the stored values.
+            dialog = OpenPanel(page);
+            Assert.Equal(minutes, (int) Ui.Run(() => Find<NumericUpDown>(dialog).Value));
+            Ui.Run(() => dialog.Close());
         }
+    }
+
+    // The page sends openSettings for modules without web settings; Workspace has both.
+    private static SettingsDialog OpenPanel(CenterPage page)
+    {
+        page.Script("chrome.webview.postMessage({type: 'openSettings', id: 'Workspace'})");
+        SettingsDialog dialog = null;
+        Assert.True(Ui.WaitFor(() => (dialog = Application.OpenForms.OfType<SettingsDialog>().FirstOrDefault()) != null, 10));
+        return dialog;
     }
 
     [Fact]
@@ -175,17 +184,22 @@ public class PageTests
     }
 
     [Fact]
-    public void Support_data_is_copied_and_page_errors_are_logged()
+    public void Support_data_is_copied_and_errors_are_shown_or_logged()
     {
         using (var page = new CenterPage())
         {
             page.Click("#btnCopy");
             Assert.Equal("Support data copied.", page.Message());
             Assert.Equal(page.Text("#support"), Ui.Run(() => Clipboard.GetText()));
+            // Explorer is Windows only: here Open logs ends in its error, which the page shows.
+            page.Click("#btnOpenLogs");
+            Assert.Equal("Cannot find the specified file", page.Message());
+            Assert.True(page.IsError);
 
             var mark = Guid.NewGuid().ToString();
             page.Script("setTimeout(() => { throw new Error('" + mark + "'); })");
-            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(Shared.LogPath()).Contains("page: Uncaught Error: " + mark), 10000));
+            // Read on the UI thread, which writes the log, so the reading never locks out a write.
+            Assert.True(Ui.WaitFor(() => File.ReadAllText(Shared.LogPath()).Contains("page: Uncaught Error: " + mark), 10));
         }
     }
 
