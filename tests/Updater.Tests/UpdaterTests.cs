@@ -128,6 +128,21 @@ namespace Updater.Tests
         }
 
         [Fact]
+        public void ServiceUpdateRequestPlacesTheExeAndFailsWithoutServiceControl()
+        {
+            Vendor.Offers = Make.Json("{'updates':[{'pluginId':'" + Id + "','kind':'service','version':'2.0.0.0','releaseId':'s" + Id + "'}]}");
+            Vendor.PutSigned("/api/v1/release/s" + Id, Make.Dll("2.0.0.0"));
+            try
+            {
+                var failed = Request("update", Id, "service");
+                Assert.Equal("failed", failed[0]);
+                Assert.Contains("did not register after install", (string)failed[1]);
+                Assert.Equal("2.0.0.0", PluginFiles.ReadVersion(PluginFiles.ServiceExe(Id)));
+            }
+            finally { Directory.Delete(PluginFiles.ServiceDir(Id), true); }
+        }
+
+        [Fact]
         public void RestartWebApiRequestFailsWhereTheServiceIsMissing()
         {
             var failed = Request("restartWebApi", "WebApi", null);
