@@ -29,14 +29,21 @@ internal static class StandIn
     // The test project records the repository's root in its assembly.
     public static readonly string Root = typeof(StandIn).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "RepoRoot").Value;
 
-    // Starts build/<name>/<name>.exe on a free port and ends it (and deletes `file`) when the tests are done.
-    public static int Start(string name, string args, string file)
+    // A loopback port that nothing listens on.
+    public static int FreePort()
     {
-        var exe = Path.Combine(Root, "build", name, name + ".exe");
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        return port;
+    }
+
+    // Starts build/<name>/<name>.exe on a free port and ends it (and deletes `file`) when the tests are done.
+    public static int Start(string name, string args, string file)
+    {
+        var exe = Path.Combine(Root, "build", name, name + ".exe");
+        var port = FreePort();
 
         var process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --port " + port + " " + args)
                                     { UseShellExecute = false, RedirectStandardOutput = true });

@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Security.Cryptography;
@@ -32,10 +31,7 @@ namespace Updater.Tests
 
         static Vendor()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var url = "http://127.0.0.1:" + StandIn.FreePort();
             Listener.Prefixes.Add(url + "/");
             Listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
