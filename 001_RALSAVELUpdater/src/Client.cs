@@ -102,7 +102,8 @@ namespace RALSAVEL.Updater
                 rsa.FromXmlString(Config.ReleasePublicKey());
                 // The signature covers the exact downloaded bytes, not the hash string. Any change
                 // to the bytes or to the key in use makes this fail, and no bytes are returned.
-                if (!rsa.VerifyData(bytes, "SHA256", Convert.FromBase64String(sig)))
+                // A missing signature fails the same way.
+                if (!rsa.VerifyData(bytes, "SHA256", Convert.FromBase64String(sig ?? "")))
                     throw new Exception("The download's signature is not valid - it was not signed by RALSAVEL. It was not installed.");
             }
             return bytes;

@@ -74,14 +74,15 @@ namespace RALSAVEL.Updater
         {
             try
             {
-                // The folder is resolved and created on first use. Two threads racing here both
-                // end up with the same path, and creating a folder that already exists does
-                // nothing.
+                // The folder is resolved and created on first use, and the path is kept only
+                // once the folder exists, so a second thread never writes into a missing folder.
+                // Creating a folder that already exists does nothing.
                 if (_dir == null)
                 {
-                    _dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                        "RALSAVEL\\Updater\\logs");
-                    Directory.CreateDirectory(_dir);
+                    var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                                           "RALSAVEL\\Updater\\logs");
+                    Directory.CreateDirectory(dir);
+                    _dir = dir;
                 }
                 // The lock only keeps appends from different threads apart. The file name rolls
                 // over each day from the local date, for example RALSAVEL_Updater_2024-03-01.log.

@@ -127,8 +127,10 @@ namespace RALSAVEL.Updater
                         // Mirror the install-relative path into the backup (underscore-joined so
                         // deep paths don't need nested dirs) so it is still findable.
                         var bak = Path.Combine(backupDir, rel.Replace(Path.DirectorySeparatorChar, '_'));
+                        // A failed backup stops the install, so the file is never overwritten
+                        // without its copy.
                         try { File.Copy(dest, bak, true); }
-                        catch (Exception e) { Log.Write("Couldn't back up " + dest + ": " + e.Message); }
+                        catch (Exception e) { Log.Write("Couldn't back up " + dest + ": " + e.Message); throw; }
                     }
 
                     // The entry is written to a ".new" file next to the target and then swapped
@@ -370,9 +372,10 @@ namespace RALSAVEL.Updater
                     {
                         var image = key == null ? null : key.GetValue("ImagePath") as string;
                         // This is a case-insensitive substring match on ImagePath, which may be
-                        // quoted and include arguments. The first matching subkey name is
-                        // returned.
-                        if (!string.IsNullOrEmpty(image) && image.IndexOf(dir, StringComparison.OrdinalIgnoreCase) >= 0) return name;
+                        // quoted and include arguments. The folder is matched with a separator
+                        // appended, so a sibling folder such as "Plan2" does not match "Plan".
+                        // The first matching subkey name is returned.
+                        if (!string.IsNullOrEmpty(image) && image.IndexOf(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0) return name;
                     }
                 }
             }

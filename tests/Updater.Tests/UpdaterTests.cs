@@ -25,8 +25,8 @@ namespace Updater.Tests
         public void Dispose()
         {
             Directory.Delete(Root, true);
-            var backups = Path.Combine(Config.BackupRoot(), Id);
-            if (Directory.Exists(backups)) Directory.Delete(backups, true);
+            foreach (var backups in new[] { Path.Combine(Config.BackupRoot(), Id), Path.Combine(Config.BackupRoot(), Id + "-service") })
+                if (Directory.Exists(backups)) Directory.Delete(backups, true);
         }
     }
 
@@ -150,15 +150,30 @@ namespace Updater.Tests
             Assert.Contains("isn't installed on this machine", (string)failed[1]);
         }
 
+        // Another plugin whose id starts with this one's has its service registered (in Mono's
+        // registry here); it is not this plugin's service, so this one's folder goes.
         [Fact]
         public void UninstallRequestRemovesTheDllWithABackup()
         {
             File.WriteAllBytes(DllPath, Make.Dll("1.0.0.0"));
-            var done = Request("uninstall", Id, null);
-            Assert.Equal("done", done[0]);
-            Assert.Contains("DLL 1.0.0.0 removed", (string)done[1]);
-            Assert.False(File.Exists(DllPath));
-            Assert.Single(Directory.GetFiles(Path.Combine(Config.BackupRoot(), Id), Path.GetFileName(DllPath), SearchOption.AllDirectories));
+            Directory.CreateDirectory(PluginFiles.ServiceDir(Id));
+            var other = "SYSTEM\\CurrentControlSet\\Services\\RALSAVEL." + Id + "2";
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(other))
+                key.SetValue("ImagePath", "\"" + PluginFiles.ServiceExe(Id + "2") + "\" run");
+            try
+            {
+                var done = Request("uninstall", Id, null);
+                Assert.Equal("done", done[0]);
+                Assert.Contains("DLL 1.0.0.0 removed, service removed", (string)done[1]);
+                Assert.False(File.Exists(DllPath));
+                Assert.False(Directory.Exists(PluginFiles.ServiceDir(Id)));
+                Assert.Single(Directory.GetFiles(Path.Combine(Config.BackupRoot(), Id), Path.GetFileName(DllPath), SearchOption.AllDirectories));
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(other);
+                if (Directory.Exists(PluginFiles.ServiceDir(Id))) Directory.Delete(PluginFiles.ServiceDir(Id), true);
+            }
         }
     }
 
