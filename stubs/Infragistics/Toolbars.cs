@@ -159,6 +159,11 @@ namespace Infragistics.Win.UltraWinToolbars
             _tools.Add(tool);
         }
 
+        public void Remove(ToolBase tool)
+        {
+            _tools.Remove(tool);
+        }
+
         public ToolBase AddTool(string key)
         {
             ToolBase tool = _manager().Tools.Find(key);

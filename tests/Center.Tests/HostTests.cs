@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using global::RALSAVEL.Licensing;
+using Infragistics.Win.UltraWinToolbars;
 using rentelin.easyjob;
 using rentelin.easyjob.Customizing.RALSAVEL.Center;
 using Xunit;
@@ -28,6 +30,27 @@ public class HostTests
 
         Ui.Run(() => new CusApplication().UserLoggedIn(RightUserId));
         Assert.True(Ui.WaitFor(() => CenterEntry(main) != null, 10));
+    }
+
+    // A login before the host has built its menu: the entry goes into the Tools popup once it is there.
+    [Fact]
+    public void Login_before_the_menu_is_built_adds_the_entry_later()
+    {
+        mdiMain main = Host.MainWindow();
+        var built = typeof(mdiMain).GetProperty("tmMainMenu");
+        var late = new UltraToolbarsManager();
+        var original = built.GetValue(main);
+        built.SetValue(main, late);
+        try
+        {
+            Ui.Run(() => new CusApplication().UserLoggedIn(Host.ManagerId));
+            Thread.Sleep(1000);
+            var tools = new PopupMenuTool("Tools");
+            tools.SharedProps.Caption = "&Tools";
+            Ui.Run(() => late.Tools.Add(tools));
+            Assert.True(Ui.WaitFor(() => tools.Tools.Exists("RALSAVEL_CENTER_MENU"), 10));
+        }
+        finally { built.SetValue(main, original); }
     }
 
     [Fact]

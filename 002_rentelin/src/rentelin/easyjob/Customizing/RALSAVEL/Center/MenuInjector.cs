@@ -102,6 +102,9 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
                         return true;
                     }
                 }
+                // The unplaced button is taken out again, so a later tick places it once the menu
+                // is built.
+                manager.Tools.Remove(addedButton);
                 Shared.Log("Menu: neither a Tools popup nor the main menu bar was found.");
                 return false;
             }

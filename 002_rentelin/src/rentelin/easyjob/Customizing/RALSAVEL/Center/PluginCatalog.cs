@@ -133,7 +133,7 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
                 // An empty Id from the info class is ignored, keeping the DLL-derived id.
                 if (!string.IsNullOrEmpty(id))
                     p.Id = id;
-                p.DisplayName = ReadString(p.Info, "DisplayName") ?? SplitWords(p.Id);
+                p.DisplayName = ReadString(p.Info, "DisplayName") ?? PrettyName(p.Id);
                 // The group lookup uses the final id, so a reported Id also selects the
                 // KnownGroups entry.
                 p.Group = ReadString(p.Info, "Group")

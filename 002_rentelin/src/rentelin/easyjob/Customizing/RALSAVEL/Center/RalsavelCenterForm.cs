@@ -358,7 +358,7 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
                     using (var dlg = new WhatsNewDialog(items)) dlg.ShowDialog(this);
                 }
             }
-            catch (Exception ex) { Shared.Log("What's new (manual) failed: " + ex.Message); }
+            catch (Exception ex) { Shared.Log("What's new (manual) failed: " + ex.Message); throw; }
         }
 
         private Dictionary<string, object> SaveKey(string key)

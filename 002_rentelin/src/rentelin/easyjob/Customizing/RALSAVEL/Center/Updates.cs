@@ -228,7 +228,7 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center {
                         cmd.ExecuteNonQuery();
                 }
                 Shared.Log("WebApi restart flag cleared by " + (by ?? "?") + " (the WebApi runs on a separate server).");
-            } catch (Exception ex) { Shared.Log("Clearing the restart flag failed: " + ex.Message); }
+            } catch (Exception ex) { Shared.Log("Clearing the restart flag failed: " + ex.Message); throw; }
             return new Dictionary<string, object> { { "cleared", true } };
         }
 

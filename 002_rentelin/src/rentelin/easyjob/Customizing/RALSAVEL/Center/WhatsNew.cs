@@ -47,12 +47,12 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
                 "SELECT r.PluginId, r.Version, r.Notes FROM dbo.cuspemuRelease r " +
                 "WHERE r.Notes IS NOT NULL AND LEN(r.Notes) > 0 {0} " +
                 "AND NOT EXISTS (SELECT 1 FROM dbo.cuspemuPluginNotes n WHERE n.PluginId = r.PluginId AND n.Version = r.Version)";
-            // The first attempt filters to plugin releases; any SqlException (typically a missing
-            // Kind column) falls through to the unfiltered copy below, so a failure here is never
-            // logged.
+            // The first attempt filters to plugin releases; only a missing Kind column (error 207)
+            // falls through to the unfiltered copy below. Any other failure is only logged.
             using (var cmd = new SqlCommand(string.Format(skipFresh, "AND (r.Kind IS NULL OR r.Kind = 'plugin') "), conn))
             {
                 try { cmd.ExecuteNonQuery(); return; }
+                catch (SqlException ex) when (ex.Number != 207) { Shared.Log("What's-new snapshot failed: " + ex.Message); return; }
                 catch (SqlException) { /* cuspemuRelease predates the Kind column */ }
             }
             // Same insert without the Kind filter. NOT EXISTS keeps it idempotent, so rows the
@@ -251,12 +251,13 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
         // Markdown-lite renderer: "## heading", "- item", **bold**, plain lines.
         private static void Render(RichTextBox rtb, List<WhatsNew.Item> items)
         {
-            // These fonts are created on every render and are not disposed here.
+            // These fonts are created on every render and disposed with the text box.
             Font normal = new Font("Segoe UI", 9f);
             Font bold = new Font("Segoe UI", 9f, FontStyle.Bold);
             Font italic = new Font("Segoe UI", 9f, FontStyle.Italic);
             Font head = new Font("Segoe UI", 12f, FontStyle.Bold);   // plugin name
             Font secHead = new Font("Segoe UI", 10f, FontStyle.Bold);            // "## Feature" sections
+            rtb.Disposed += delegate { normal.Dispose(); bold.Dispose(); italic.Dispose(); head.Dispose(); secHead.Dispose(); };
 
             // Null or empty input gets a single line, matching the caption's empty-state text.
             if (items == null || items.Count == 0) { Append(rtb, "There are no release notes to show right now.", normal); return; }
