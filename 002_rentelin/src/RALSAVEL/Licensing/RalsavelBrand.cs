@@ -16,10 +16,10 @@ namespace RALSAVEL.Licensing
             get { return _word; }
         }
 
-        // From a key's payload. Null or empty keeps the default.
+        // From a key's payload. Null, empty or blank keeps the default.
         public static void Set(string brand)
         {
-            _word = string.IsNullOrEmpty(brand) || brand.Trim().Length == 0 ? Default : brand.Trim();
+            _word = string.IsNullOrWhiteSpace(brand) ? Default : brand.Trim();
         }
 
         // The text with "RALSAVEL" replaced by the word in use.
