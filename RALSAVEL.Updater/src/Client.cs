@@ -44,12 +44,12 @@ namespace RALSAVEL.Updater
             {
                 { "key", key },
                 { "easyjobVersion", easyjobVersion ?? "" },
-                { "installed", installed.ConvertAll(new Converter<InstalledPlugin, object>(
+                { "installed", installed.ConvertAll<object>(
                     delegate(InstalledPlugin p)
                     {
                         return new Dictionary<string, object> { { "id", p.Id }, { "version", p.Version },
                                                                  { "kind", p.Kind } };
-                    })) }
+                    }) }
             };
             string respBody, error;
             // The caller treats any status other than 200 as a failure, including other 2xx
@@ -128,7 +128,7 @@ namespace RALSAVEL.Updater
                 rsa.FromXmlString(Config.ReleasePublicKey());
                 // A missing signature becomes an empty byte array here, so it fails verification
                 // instead of raising an argument-null error.
-                if (!rsa.VerifyData(bytes, "SHA256", Convert.FromBase64String(sig ?? "")))   // null sig → throws
+                if (!rsa.VerifyData(bytes, "SHA256", Convert.FromBase64String(sig ?? "")))
                     throw new Exception("The extras' signature is not valid - not signed by RALSAVEL. They were not installed.");
             }
             return bytes;
