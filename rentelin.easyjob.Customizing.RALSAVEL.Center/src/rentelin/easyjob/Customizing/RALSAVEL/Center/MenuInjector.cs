@@ -68,12 +68,12 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
                     if (popup == null)
                         continue;
                     // the popup's resolved caption, without its mnemonic
-                    string want = (popup.CaptionResolved ?? "").Replace("&", "").Trim().ToLowerInvariant();
+                    string popupCaption = (popup.CaptionResolved ?? "").Replace("&", "").Trim().ToLowerInvariant();
                     // These captions are only used in the fallback log line, to show which popups
                     // existed.
-                    seen.Append(" '" + want + "'");
+                    seen.Append(" '" + popupCaption + "'");
                     // The first matching popup wins, in the manager's tool order.
-                    if (toolsMenu == null && Array.IndexOf(popupCandidates, want) >= 0)
+                    if (toolsMenu == null && Array.IndexOf(popupCandidates, popupCaption) >= 0)
                         toolsMenu = popup;
                 }
 

@@ -58,7 +58,6 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
                 if (started.View == null) { _status.Text = RalsavelWebView.FailureText("RALSAVEL Center", started.Error, Shared.LogPath()); return; }
 
                 _web = started.View;
-                var env = started.Env;
                 var core = _web.CoreWebView2;
                 core.Settings.AreDefaultContextMenusEnabled = false;
                 core.Settings.IsStatusBarEnabled = false;
@@ -77,7 +76,7 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
 
                 _status.Visible = false;
                 _web.BringToFront();
-                Shared.Log("RALSAVEL Center window opened (runtime " + env.BrowserVersionString + ").");
+                Shared.Log("RALSAVEL Center window opened (runtime " + started.Env.BrowserVersionString + ").");
             }
             catch (Exception ex) { Shared.Log("RALSAVEL Center start failed: " + ex); _status.Text = "RALSAVEL Center could not start.\n\n" + ex.Message + "\n\nDetails are in " + Shared.LogPath(); }
         }
@@ -194,11 +193,11 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
             // still returned.
             try
             {
-                DateTime? at; DateTime? sent; string outcome;
-                if (RalsavelLicense.ReadLastCheck(out at, out sent, out outcome))
+                DateTime? lastAttempt; DateTime? lastSuccess; string lastResult;
+                if (RalsavelLicense.ReadLastCheck(out lastAttempt, out lastSuccess, out lastResult))
                 {
-                    license["lastCheck"] = at.Value.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
-                    license["lastCheckResult"] = outcome ?? "";
+                    license["lastCheck"] = lastAttempt.Value.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+                    license["lastCheckResult"] = lastResult ?? "";
                 }
             }
             catch (Exception ex) { Shared.Log("Reading the last license check failed: " + ex.Message); }

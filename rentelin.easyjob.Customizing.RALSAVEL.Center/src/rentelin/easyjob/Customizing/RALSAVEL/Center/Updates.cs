@@ -38,20 +38,20 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center {
             } catch (Exception ex) { Shared.Log("Reading the update state failed: " + ex.Message); }
 
             // The heartbeat is compared with local time, so LastRun must be written in local time
-            // too. With RestartingMinutes = 15, a LastRun 16 minutes old counts as stopped.
-            int running = lastRun.HasValue && (DateTime.Now - lastRun.Value).TotalMinutes <= RunningMinutes ? 1 : 0;
+            // too. With RunningMinutes = 15, a LastRun 16 minutes old counts as stopped.
+            bool running = lastRun.HasValue && (DateTime.Now - lastRun.Value).TotalMinutes <= RunningMinutes;
             var st = new Dictionary<string, object>();
-            st["updaterRunning"] = running == 1;
+            st["updaterRunning"] = running;
             st["lastCheck"] = lastCheck.HasValue ? lastCheck.Value.ToString("yyyy-MM-dd HH:mm") : null;
             st["updaterVersion"] = version;
             st["restartPending"] = restartPending;  // a WebApi restart is waiting to be done
 
             // The last restart request for the WebApi, so the surface doesn't nag about something just done.
-            Dictionary<string, object> of; requests.TryGetValue("WebApi|plugin", out of);
+            Dictionary<string, object> restart; requests.TryGetValue("WebApi|plugin", out restart);
             // Only the newest request keyed "WebApi|plugin" is looked at. RequestRestartWebApi
             // inserts with a null kind, which the request reader maps to "plugin".
-            st["restartStatus"] = of != null ? of["status"] : null;
-            st["restartResult"] = of != null ? of["result"] : null;
+            st["restartStatus"] = restart != null ? restart["status"] : null;
+            st["restartResult"] = restart != null ? restart["result"] : null;
 
             var all = new List<object>();
             var installedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -42,14 +42,14 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
             EnsureTables(conn);
             // Only plugin releases are copied; falls back to the unfiltered copy
             // on older schemas without the Kind column.
-            const string skipFresh =
+            const string copyMissingNotes =
                 "IF OBJECT_ID(N'dbo.cuspemuRelease', N'U') IS NOT NULL INSERT INTO dbo.cuspemuPluginNotes (PluginId, Version, Notes) " +
                 "SELECT r.PluginId, r.Version, r.Notes FROM dbo.cuspemuRelease r " +
                 "WHERE r.Notes IS NOT NULL AND LEN(r.Notes) > 0 {0} " +
                 "AND NOT EXISTS (SELECT 1 FROM dbo.cuspemuPluginNotes n WHERE n.PluginId = r.PluginId AND n.Version = r.Version)";
             // The first attempt filters to plugin releases; only a missing Kind column (error 207)
             // falls through to the unfiltered copy below. Any other failure is only logged.
-            using (var cmd = new SqlCommand(string.Format(skipFresh, "AND (r.Kind IS NULL OR r.Kind = 'plugin') "), conn))
+            using (var cmd = new SqlCommand(string.Format(copyMissingNotes, "AND (r.Kind IS NULL OR r.Kind = 'plugin') "), conn))
             {
                 try { cmd.ExecuteNonQuery(); return; }
                 catch (SqlException ex) when (ex.Number != 207) { Shared.Log("What's-new snapshot failed: " + ex.Message); return; }
@@ -57,7 +57,7 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
             }
             // Same insert without the Kind filter. NOT EXISTS keeps it idempotent, so rows the
             // first attempt already copied are never duplicated.
-            using (var cmd = new SqlCommand(string.Format(skipFresh, ""), conn))
+            using (var cmd = new SqlCommand(string.Format(copyMissingNotes, ""), conn))
             {
                 // A failure here is only logged, so sign-in continues with whatever notes the
                 // table already holds.
