@@ -31,8 +31,6 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
     /// </summary>
     internal static class PluginCatalog
     {
-        private const string Prefix = "rentelin.easyjob.Customizing.RALSAVEL.";
-
         // assemblies that match the prefix but are not plugins
         private static readonly string[] NotPlugins = { "Center", "LicenseProbe", "ResourcesProbe" };
 
@@ -105,11 +103,11 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
                 // Assemblies whose name cannot be read are skipped instead of aborting discovery.
                 try { name = asm.GetName().Name; }
                 catch { continue; }
-                if (!name.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase))
+                if (!name.StartsWith(Shared.AssemblyPrefix, StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 InstalledPlugin p = new InstalledPlugin();
-                p.Id = name.Substring(Prefix.Length);
+                p.Id = name.Substring(Shared.AssemblyPrefix.Length);
                 // Exclusion uses the DLL-derived id, so an info class cannot bring an excluded
                 // helper back.
                 if (Array.IndexOf(NotPlugins, p.Id) >= 0)
@@ -136,8 +134,7 @@ namespace rentelin.easyjob.Customizing.RALSAVEL.Center
                 p.DisplayName = ReadString(p.Info, "DisplayName") ?? PrettyName(p.Id);
                 // The group lookup uses the final id, so a reported Id also selects the
                 // KnownGroups entry.
-                p.Group = ReadString(p.Info, "Group")
-                       ?? (KnownGroups.TryGetValue(p.Id, out string first) ? first : "Other");
+                p.Group = ReadString(p.Info, "Group") ?? GroupOf(p.Id);
 
                 found.Add(p);
             }
