@@ -10,8 +10,8 @@ using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
 
-// The Center in the host program: the Tools entry a login adds (C1) and the one Center window it
-// opens (C2), on the host stand-in's main window.
+// The Center in the host program: the Tools entry a login adds and the one Center window it
+// opens, on the host stand-in's main window.
 [TestCaseOrderer("HostTests+ByName", "Center.Tests")]
 public class HostTests
 {

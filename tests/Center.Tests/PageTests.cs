@@ -10,7 +10,7 @@ using rentelin.easyjob.Customizing.RALSAVEL.Workspace;
 using rentelin.Framework.Data;
 using Xunit;
 
-// The Center page's jobs (C3-C12), each started from the page the Center window loads, as a
+// The Center page's jobs, each started from the page the Center window loads, as a
 // user starts it, and read back from what the page then shows.
 public class PageTests
 {

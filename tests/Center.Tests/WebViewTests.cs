@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Web.Script.Serialization;
 using Xunit;
 
-// The Center window's page (C2, C3): the form starts it in its WebView2, and a request the page
+// The Center window's page: the form starts it in its WebView2, and a request the page
 // sends reaches the form, whose reply comes back to the page.
 public class WebViewTests
 {
